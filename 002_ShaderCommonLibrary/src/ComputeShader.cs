@@ -1,0 +1,66 @@
+using System;
+
+using OpenTK.Graphics.OpenGL;
+
+
+
+namespace ShaderCommonLibrary
+{
+    /// <summary>
+    /// Wraps one OpenGL compute shader object; it must be created, compiled and deleted on the
+    /// thread that holds the current GL context.
+    /// </summary>
+    public class ComputeShader
+    {
+        public int ID { get; protected set; }
+
+        protected ComputeShader()
+        {
+            this.ID = GL.CreateShader(ShaderType.ComputeShader);
+        }
+
+        public static ComputeShader CreateFromString(string source)
+        {
+            var shader = new ComputeShader();
+            GL.ShaderSource(shader.ID, source);
+            // On failure Compile has already deleted the shader, so the info log is read from a
+            // deleted name and may come back empty.
+            if (!shader.Compile())
+            {
+                int length;
+                GL.GetShader(shader.ID, ShaderParameter.InfoLogLength, out length);
+                throw new Exception("Failed to compile compute shader." + (length > 0 ? " Log: " + GL.GetShaderInfoLog(shader.ID) : ""));
+            }
+
+            return shader;
+        }
+
+        public void Dispose()
+        {
+            // ID is left unchanged after deletion, so a second Dispose calls DeleteShader again
+            // with the same name.
+            if (this.ID > 0)
+            {
+                GL.DeleteShader(this.ID);
+            }
+        }
+
+        protected bool Compile()
+        {
+            GL.CompileShader(ID);
+
+            int isCompiledVS;
+            GL.GetShader(this.ID, ShaderParameter.CompileStatus, out isCompiledVS);
+
+            // Zero means compilation failed; the shader is deleted here and the caller only sees
+            // false.
+            if (isCompiledVS == 0)
+            {
+                GL.DeleteShader(this.ID);
+                return false;
+            }
+
+            return true;
+        }
+    }
+}

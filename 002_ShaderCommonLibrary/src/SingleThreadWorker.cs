@@ -1,0 +1,96 @@
+using System;
+using System.Threading;
+
+
+
+namespace ShaderCommonLibrary
+{
+    /// <summary>
+    /// Runs delegates one at a time on a single dedicated thread and blocks each caller until its
+    /// delegate finishes.
+    /// </summary>
+    public class SingleThreadWorker
+    {
+        private Thread _thread;
+        private AutoResetEvent _hasWork = new AutoResetEvent(false);
+        private AutoResetEvent _hasResult = new AutoResetEvent(false);
+        private object _locker = new object();
+        private bool _disposed;
+        private ThreadStart _method;
+
+
+
+        public SingleThreadWorker(ThreadPriority priority)
+        {
+            this._thread = new Thread(new ThreadStart(this.TargetMethod));
+            this._thread.Priority = priority;
+            this._thread.Start();
+        }
+
+
+
+        private void TargetMethod()
+        {
+            try
+            {
+                while (!this._disposed)
+                {
+                    // When Dispose sets this event the loop wakes, finds _method null, signals a
+                    // result and then exits.
+                    this._hasWork.WaitOne();
+                    lock (this._locker)
+                    {
+                        this._method?.Invoke();
+                    }
+                    this._hasResult.Set();
+                }
+            }
+            catch (Exception e)
+            {
+                // The exception is rethrown on the worker thread, so it ends the process rather
+                // than reaching the caller of Execute.
+                throw new Exception("Shader caused some exception", e);
+            }
+        }
+
+
+
+        /// <summary>
+        /// Blocks until the delegate has run. Calling this from inside a delegate would wait
+        /// forever for its own result.
+        /// </summary>
+        public void Execute(ThreadStart method)
+        {
+            if (method == null)
+            {
+                throw new Exception("single worker method is null");
+            }
+
+            lock (this._locker)
+            {
+                this._method = method;
+            }
+
+            this._hasWork.Set();
+
+            this._hasResult.WaitOne();
+
+            lock (this._locker)
+            {
+                this._method = null;
+            }
+        }
+
+
+
+        public void Dispose()
+        {
+            lock (this._locker)
+            {
+                this._method = null;
+                this._disposed = true;
+            }
+            this._hasWork.Set();
+        }
+    }
+}
