@@ -22,16 +22,16 @@ namespace ShaderCommonLibrary
         public virtual void Init()
         {
             int count_x, count_y, count_z;
-            GL.GetInteger(GetIndexedPName.MaxComputeWorkGroupCount, 0, out count_x);
-            GL.GetInteger(GetIndexedPName.MaxComputeWorkGroupCount, 1, out count_y);
-            GL.GetInteger(GetIndexedPName.MaxComputeWorkGroupCount, 2, out count_z);
+            GL.GetInteger((GetIndexedPName)All.MaxComputeWorkGroupCount, 0, out count_x);
+            GL.GetInteger((GetIndexedPName)All.MaxComputeWorkGroupCount, 1, out count_y);
+            GL.GetInteger((GetIndexedPName)All.MaxComputeWorkGroupCount, 2, out count_z);
             MaxWorkGroupCount = new Vector3(count_x, count_y, count_z);
 
-            GL.GetInteger(GetIndexedPName.MaxComputeWorkGroupSize, 0, out this._maxWorkGroupSizeX);
-            GL.GetInteger(GetIndexedPName.MaxComputeWorkGroupSize, 1, out this._maxWorkGroupSizeY);
-            GL.GetInteger(GetIndexedPName.MaxComputeWorkGroupSize, 2, out this._maxWorkGroupSizeZ);
+            GL.GetInteger((GetIndexedPName)All.MaxComputeWorkGroupSize, 0, out this._maxWorkGroupSizeX);
+            GL.GetInteger((GetIndexedPName)All.MaxComputeWorkGroupSize, 1, out this._maxWorkGroupSizeY);
+            GL.GetInteger((GetIndexedPName)All.MaxComputeWorkGroupSize, 2, out this._maxWorkGroupSizeZ);
 
-            GL.GetInteger(GetPName.MaxComputeWorkGroupInvocations, out this.MaxWorkGroupInvocations);
+            GL.GetInteger((GetPName)All.MaxComputeWorkGroupInvocations, out this.MaxWorkGroupInvocations);
         }
 
         /// <summary>
