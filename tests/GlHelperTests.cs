@@ -1,0 +1,63 @@
+using ShaderCommonLibrary;
+using Xunit;
+
+namespace Tests
+{
+    public class GlHelperTests
+    {
+        /// <summary>
+        /// A caller's handler: every GL call runs on its worker.
+        /// </summary>
+        private class AddHandler : ProcessingHandlerBase
+        {
+            private const string Source =
+                "layout(std430, binding = 0) buffer Data { float data[]; };\n" +
+                "uniform float u_add;\n" +
+                "void main() { data[gl_GlobalInvocationID.x] += u_add; }\n";
+
+            public float[] Run(float[] input, float add)
+            {
+                StorageBufferObject buffer = null;
+                ComputeShaderProgram program = null;
+                _worker.Execute(() =>
+                {
+                    buffer = StorageBufferObject.CreateEmptyFloat(input.Length);
+                    buffer.Update(input);
+                    program = ComputeShaderProgram.Create(Source, input.Length);
+                    program.Enable();
+                    program.SetUniform("u_add", add);
+                    buffer.EnableBinding(0);
+                    OpenTK.Graphics.OpenGL.GL.DispatchCompute(1, 1, 1);
+                    OpenTK.Graphics.OpenGL.GL.MemoryBarrier(OpenTK.Graphics.OpenGL.MemoryBarrierFlags.ShaderStorageBarrierBit);
+                    program.Disable();
+                });
+                float[] result = ReadFloatData(buffer);
+                _worker.Execute(() =>
+                {
+                    program.Dispose();
+                    buffer.Dispose();
+                });
+                return result;
+            }
+
+            public override void Dispose()
+            {
+                _worker.Dispose();
+            }
+        }
+
+        [Fact]
+        public void ComputeProgramRunsOnBufferAndReadsBack()
+        {
+            var handler = new AddHandler();
+            try
+            {
+                Assert.Equal(new float[] { 11, 12, 13, 14 }, handler.Run(new float[] { 1, 2, 3, 4 }, 10));
+            }
+            finally
+            {
+                handler.Dispose();
+            }
+        }
+    }
+}
