@@ -118,9 +118,8 @@ namespace ShaderCommonLibrary
         public void Clear()
         {
             this.Enable();
-            // A null data pointer is passed here, so whether this zeroes the contents depends on
-            // the driver.
-            GL.BufferSubData(BufferTarget.ShaderStorageBuffer, IntPtr.Zero, this._size, IntPtr.Zero);
+            // A null data pointer fills the whole buffer with zeros.
+            GL.ClearBufferData(BufferTarget.ShaderStorageBuffer, PixelInternalFormat.R32f, PixelFormat.Red, All.Float, IntPtr.Zero);
             this.Disable();
         }
 
