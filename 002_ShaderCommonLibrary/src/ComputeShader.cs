@@ -23,13 +23,14 @@ namespace ShaderCommonLibrary
         {
             var shader = new ComputeShader();
             GL.ShaderSource(shader.ID, source);
-            // On failure Compile has already deleted the shader, so the info log is read from a
-            // deleted name and may come back empty.
+            // On failure the info log is read before the shader is deleted.
             if (!shader.Compile())
             {
                 int length;
                 GL.GetShader(shader.ID, ShaderParameter.InfoLogLength, out length);
-                throw new Exception("Failed to compile compute shader." + (length > 0 ? " Log: " + GL.GetShaderInfoLog(shader.ID) : ""));
+                string log = length > 0 ? " Log: " + GL.GetShaderInfoLog(shader.ID) : "";
+                shader.Dispose();
+                throw new Exception("Failed to compile compute shader." + log);
             }
 
             return shader;
@@ -52,11 +53,9 @@ namespace ShaderCommonLibrary
             int isCompiledVS;
             GL.GetShader(this.ID, ShaderParameter.CompileStatus, out isCompiledVS);
 
-            // Zero means compilation failed; the shader is deleted here and the caller only sees
-            // false.
+            // Zero means compilation failed; the caller reads the log and deletes the shader.
             if (isCompiledVS == 0)
             {
-                GL.DeleteShader(this.ID);
                 return false;
             }
 
