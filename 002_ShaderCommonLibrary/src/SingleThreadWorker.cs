@@ -17,6 +17,7 @@ namespace ShaderCommonLibrary
         private object _locker = new object();
         private bool _disposed;
         private ThreadStart _method;
+        private Exception _exception;
 
 
 
@@ -31,25 +32,24 @@ namespace ShaderCommonLibrary
 
         private void TargetMethod()
         {
-            try
+            while (!this._disposed)
             {
-                while (!this._disposed)
+                // When Dispose sets this event the loop wakes, finds _method null, signals a
+                // result and then exits.
+                this._hasWork.WaitOne();
+                lock (this._locker)
                 {
-                    // When Dispose sets this event the loop wakes, finds _method null, signals a
-                    // result and then exits.
-                    this._hasWork.WaitOne();
-                    lock (this._locker)
+                    try
                     {
                         this._method?.Invoke();
                     }
-                    this._hasResult.Set();
+                    catch (Exception e)
+                    {
+                        // Handed to the caller of Execute; the worker goes on serving calls.
+                        this._exception = new Exception("Shader caused some exception", e);
+                    }
                 }
-            }
-            catch (Exception e)
-            {
-                // The exception is rethrown on the worker thread, so it ends the process rather
-                // than reaching the caller of Execute.
-                throw new Exception("Shader caused some exception", e);
+                this._hasResult.Set();
             }
         }
 
@@ -75,9 +75,17 @@ namespace ShaderCommonLibrary
 
             this._hasResult.WaitOne();
 
+            Exception exception;
             lock (this._locker)
             {
                 this._method = null;
+                exception = this._exception;
+                this._exception = null;
+            }
+
+            if (exception != null)
+            {
+                throw exception;
             }
         }
 
