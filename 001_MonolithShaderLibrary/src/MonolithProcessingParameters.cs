@@ -37,10 +37,13 @@ namespace MonolithShaderLibrary
         protected MonolithConfig _config;
 
         /// <summary>
-        /// Reconstruction voxel edge in mm. This field, not MonolithConfig.RecStep, is what Nx, Ny,
-        /// Nz and SAFT use.
+        /// Reconstruction voxel edge in mm: MonolithConfig.RecStep, which Nx, Ny, Nz and SAFT use.
         /// </summary>
-        public float RecStep = 5;
+        public float RecStep
+        {
+            get { return _config.RecStep; }
+            set { _config.RecStep = value; }
+        }
 
         public MonolithContainer(MonolithConfig config)
         {
