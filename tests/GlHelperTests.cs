@@ -1,3 +1,5 @@
+using System;
+
 using ShaderCommonLibrary;
 using Xunit;
 
@@ -15,15 +17,15 @@ namespace Tests
                 "uniform float u_add;\n" +
                 "void main() { data[gl_GlobalInvocationID.x] += u_add; }\n";
 
-            public float[] Run(float[] input, float add)
+            public float[] Run(float[] input, float add, string source = Source)
             {
                 StorageBufferObject buffer = null;
                 ComputeShaderProgram program = null;
                 _worker.Execute(() =>
                 {
+                    program = ComputeShaderProgram.Create(source, input.Length);
                     buffer = StorageBufferObject.CreateEmptyFloat(input.Length);
                     buffer.Update(input);
-                    program = ComputeShaderProgram.Create(Source, input.Length);
                     program.Enable();
                     program.SetUniform("u_add", add);
                     buffer.EnableBinding(0);
@@ -53,6 +55,24 @@ namespace Tests
             try
             {
                 Assert.Equal(new float[] { 11, 12, 13, 14 }, handler.Run(new float[] { 1, 2, 3, 4 }, 10));
+            }
+            finally
+            {
+                handler.Dispose();
+            }
+        }
+
+        [Fact]
+        public void ShaderErrorReachesTheCallerWithItsLogAndTheWorkerGoesOn()
+        {
+            var handler = new AddHandler();
+            try
+            {
+                Exception e = Assert.Throws<Exception>(() => handler.Run(new float[] { 1 }, 1, "void main() { undeclared_name = 1.0; }\n"));
+                Assert.Equal("Shader caused some exception", e.Message);
+                Assert.Contains("undeclared_name", e.InnerException.Message);
+
+                Assert.Equal(new float[] { 2 }, handler.Run(new float[] { 1 }, 1));
             }
             finally
             {

@@ -26,5 +26,32 @@ namespace Tests
             Assert.Equal(20, container.Ny);
             Assert.Equal(11, container.Nz);
         }
+
+        [Fact]
+        public void RecStepOfEitherNameSetsTheVoxelEdge()
+        {
+            var config = new MonolithConfig
+            {
+                AscanCountX = 100,
+                AscanCountY = 50,
+                AscanStepX = 1,
+                AscanStepY = 2,
+                SampleCount = 1000,
+                Velocity = 5.9e6f,
+                ADCFrequency = 50e6f,
+                RecStep = 2.5f,
+            };
+            var container = new MonolithContainer(config);
+
+            Assert.Equal(40, container.Nx);
+            Assert.Equal(40, container.Ny);
+            Assert.Equal(23, container.Nz);
+
+            container.RecStep = 10;
+            Assert.Equal(10, config.RecStep);
+            Assert.Equal(10, container.Nx);
+            Assert.Equal(5, container.Nz);
+            Assert.Equal(10, container.SaftReconstructionStep_mm);
+        }
     }
 }

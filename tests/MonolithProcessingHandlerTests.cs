@@ -153,6 +153,32 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void ClearedSignalsOrMapGiveAnEmptyVolume()
+        {
+            MonolithConfig config = Config(4, 4, 512);
+            var handler = new MonolithProcessingHandler(new MonolithContainer(config));
+            try
+            {
+                handler.Init();
+                float[] scan = PointReflectorScan(config, 5, 5, 15);
+                handler.LoadSignalData(scan);
+                handler.LoadMapData(AllRecorded(config));
+                handler.LoadSignalData(null);
+                handler.Do();
+                Assert.All(handler.ReadData(), v => Assert.Equal(0, v));
+
+                handler.LoadSignalData(scan);
+                handler.LoadMapData(null);
+                handler.Do();
+                Assert.All(handler.ReadData(), v => Assert.Equal(0, v));
+            }
+            finally
+            {
+                handler.Dispose();
+            }
+        }
+
         /// <summary>
         /// Runs single stages of the chain on the handler's own buffers.
         /// </summary>
