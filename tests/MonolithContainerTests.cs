@@ -5,12 +5,13 @@ namespace Tests
 {
     public class MonolithContainerTests
     {
-        [Fact]
-        public void VolumeIsDerivedFromScanExtentAndDepth()
+        /// <summary>
+        /// The worked example of MonolithContainer's comments: 100 signals every 1 mm give 20
+        /// voxels of 5 mm; 5.9e6/2/50e6 mm a sample times 999 samples give 11 voxels deep.
+        /// </summary>
+        private static MonolithConfig WorkedExample()
         {
-            // The worked example of MonolithContainer's comments: 100 signals every 1 mm give
-            // 20 voxels of 5 mm; 5.9e6/2/50e6 mm a sample times 999 samples give 11 voxels deep.
-            var config = new MonolithConfig
+            return new MonolithConfig
             {
                 AscanCountX = 100,
                 AscanCountY = 50,
@@ -20,7 +21,12 @@ namespace Tests
                 Velocity = 5.9e6f,
                 ADCFrequency = 50e6f,
             };
-            var container = new MonolithContainer(config);
+        }
+
+        [Fact]
+        public void VolumeIsDerivedFromScanExtentAndDepth()
+        {
+            var container = new MonolithContainer(WorkedExample());
 
             Assert.Equal(20, container.Nx);
             Assert.Equal(20, container.Ny);
@@ -30,17 +36,8 @@ namespace Tests
         [Fact]
         public void RecStepOfEitherNameSetsTheVoxelEdge()
         {
-            var config = new MonolithConfig
-            {
-                AscanCountX = 100,
-                AscanCountY = 50,
-                AscanStepX = 1,
-                AscanStepY = 2,
-                SampleCount = 1000,
-                Velocity = 5.9e6f,
-                ADCFrequency = 50e6f,
-                RecStep = 2.5f,
-            };
+            MonolithConfig config = WorkedExample();
+            config.RecStep = 2.5f;
             var container = new MonolithContainer(config);
 
             Assert.Equal(40, container.Nx);

@@ -10,6 +10,7 @@ namespace Tests
         private const float Velocity = 5.9e6f;
         private const float AdcFrequency = 50e6f;
         private const float SignalFrequency = 5e6f;
+        private const int Length = 256;
 
         private static MonolithConfig Config(int countX, int countY, int sampleCount)
         {
@@ -95,92 +96,8 @@ namespace Tests
             return (float)Math.Sqrt(variance / length);
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void BrightestVoxelIsThePointReflector(bool doHilbert)
-        {
-            MonolithConfig config = Config(8, 8, 1024);
-            config.DoHilbert = doHilbert;
-            var container = new MonolithContainer(config);
-            var handler = new MonolithProcessingHandler(container);
-            try
-            {
-                handler.Init();
-                handler.LoadSignalData(PointReflectorScan(config, 15, 20, 30));
-                handler.LoadMapData(AllRecorded(config));
-                handler.Do();
-                float[] volume = handler.ReadData();
-
-                Assert.Equal(container.Nx * container.Ny * container.Nz, volume.Length);
-                Assert.Equal(3 + container.Nx * (4 + container.Ny * 6), ArgMax(volume));
-            }
-            finally
-            {
-                handler.Dispose();
-            }
-        }
-
-        [Fact]
-        public void DoTimeLogsEveryStageAndReadDataFollowsTheRuns()
-        {
-            MonolithConfig config = Config(4, 4, 512);
-            var handler = new MonolithProcessingHandler(new MonolithContainer(config));
-            try
-            {
-                handler.Init();
-                float[] scan = PointReflectorScan(config, 5, 5, 15);
-                handler.LoadSignalData(scan);
-                handler.LoadMapData(AllRecorded(config));
-                Assert.Null(handler.ReadData());
-
-                handler.Do();
-                float[] expected = handler.ReadData();
-                // The stages run in place, so the scan is loaded again for the second run.
-                handler.LoadSignalData(scan);
-                handler.Do_Time();
-
-                Assert.Equal(new[] { "NORM", "FILTER", "REGULAR", "SCALE", "ENVELOPE", "SAFT" }, handler.TimeLog.Keys);
-                Assert.Equal(expected, handler.ReadData());
-                Assert.Contains(expected, v => v > 0);
-
-                handler.LoadSignalData(scan);
-                Assert.Null(handler.ReadData());
-            }
-            finally
-            {
-                handler.Dispose();
-            }
-        }
-
-        [Fact]
-        public void ClearedSignalsOrMapGiveAnEmptyVolume()
-        {
-            MonolithConfig config = Config(4, 4, 512);
-            var handler = new MonolithProcessingHandler(new MonolithContainer(config));
-            try
-            {
-                handler.Init();
-                float[] scan = PointReflectorScan(config, 5, 5, 15);
-                handler.LoadSignalData(scan);
-                handler.LoadMapData(AllRecorded(config));
-                handler.LoadSignalData(null);
-                handler.Do();
-                Assert.All(handler.ReadData(), v => Assert.Equal(0, v));
-
-                handler.LoadSignalData(scan);
-                handler.LoadMapData(null);
-                handler.Do();
-                Assert.All(handler.ReadData(), v => Assert.Equal(0, v));
-            }
-            finally
-            {
-                handler.Dispose();
-            }
-        }
-
         /// <summary>
-        /// Runs single stages of the chain on the handler's own buffers.
+        /// The handler as a caller runs it, that can also run single stages on its own buffers.
         /// </summary>
         private class StageHandler : MonolithProcessingHandler
         {
@@ -197,9 +114,7 @@ namespace Tests
             public void Envelope() { _worker.Execute(DoEnvelopeStage); }
         }
 
-        private const int Length = 256;
-
-        private static void WithStages(MonolithConfig config, float[] signals, int[] map, Action<StageHandler> test)
+        private static void WithHandler(MonolithConfig config, float[] signals, int[] map, Action<StageHandler> test)
         {
             var handler = new StageHandler(new MonolithContainer(config));
             try
@@ -213,6 +128,66 @@ namespace Tests
             {
                 handler.Dispose();
             }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void BrightestVoxelIsThePointReflector(bool doHilbert)
+        {
+            MonolithConfig config = Config(8, 8, 1024);
+            config.DoHilbert = doHilbert;
+            var container = new MonolithContainer(config);
+            WithHandler(config, PointReflectorScan(config, 15, 20, 30), AllRecorded(config), handler =>
+            {
+                handler.Do();
+                float[] volume = handler.ReadData();
+
+                Assert.Equal(container.Nx * container.Ny * container.Nz, volume.Length);
+                Assert.Equal(3 + container.Nx * (4 + container.Ny * 6), ArgMax(volume));
+            });
+        }
+
+        [Fact]
+        public void DoTimeLogsEveryStageAndReadDataFollowsTheRuns()
+        {
+            MonolithConfig config = Config(4, 4, 512);
+            float[] scan = PointReflectorScan(config, 5, 5, 15);
+            WithHandler(config, scan, AllRecorded(config), handler =>
+            {
+                Assert.Null(handler.ReadData());
+
+                handler.Do();
+                float[] expected = handler.ReadData();
+                // The stages run in place, so the scan is loaded again for the second run.
+                handler.LoadSignalData(scan);
+                handler.Do_Time();
+
+                Assert.Equal(new[] { "NORM", "FILTER", "REGULAR", "SCALE", "ENVELOPE", "SAFT" }, handler.TimeLog.Keys);
+                Assert.Equal(expected, handler.ReadData());
+                Assert.Contains(expected, v => v > 0);
+
+                handler.LoadSignalData(scan);
+                Assert.Null(handler.ReadData());
+            });
+        }
+
+        [Fact]
+        public void ClearedSignalsOrMapGiveAnEmptyVolume()
+        {
+            MonolithConfig config = Config(4, 4, 512);
+            float[] scan = PointReflectorScan(config, 5, 5, 15);
+            WithHandler(config, scan, AllRecorded(config), handler =>
+            {
+                handler.LoadSignalData(null);
+                handler.Do();
+                Assert.All(handler.ReadData(), v => Assert.Equal(0, v));
+
+                handler.LoadSignalData(scan);
+                handler.LoadMapData(null);
+                handler.Do();
+                Assert.All(handler.ReadData(), v => Assert.Equal(0, v));
+            });
         }
 
         [Fact]
@@ -229,7 +204,7 @@ namespace Tests
                 signals[Length + t] = Tone(t, SignalFrequency, 6 * (float)Math.Sqrt(2)) + 1;
                 signals[2 * Length + t] = 100;
             }
-            WithStages(config, signals, new[] { 1, 1, 0 }, handler =>
+            WithHandler(config, signals, new[] { 1, 1, 0 }, handler =>
             {
                 handler.Normalize();
                 float[] normalized = handler.Signals;
@@ -256,7 +231,7 @@ namespace Tests
             {
                 signals[t] = Tone(t, SignalFrequency, 1) + Tone(t, 3 * SignalFrequency, 1);
             }
-            WithStages(config, signals, new[] { 1 }, handler =>
+            WithHandler(config, signals, new[] { 1 }, handler =>
             {
                 handler.Filter();
                 float[] filtered = handler.Signals;
@@ -297,7 +272,7 @@ namespace Tests
                 }
                 signals[3 * Length + t] = 50;
             }
-            WithStages(config, signals, new[] { 1, 1, 1, 0 }, handler =>
+            WithHandler(config, signals, new[] { 1, 1, 1, 0 }, handler =>
             {
                 handler.Reject();
                 float[] rejected = handler.Signals;
@@ -320,7 +295,7 @@ namespace Tests
             {
                 signals[t] = Tone(t, SignalFrequency, 2);
             }
-            WithStages(config, signals, new[] { 1 }, handler =>
+            WithHandler(config, signals, new[] { 1 }, handler =>
             {
                 handler.Envelope();
                 float[] complex = handler.Complex;
