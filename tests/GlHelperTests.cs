@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 using ShaderCommonLibrary;
 using Xunit;
@@ -45,6 +46,36 @@ namespace Tests
             public override void Dispose()
             {
                 _worker.Dispose();
+            }
+        }
+
+        [Fact]
+        public void WorkerRunsEveryDelegateWhenCallersQueueBehindABusyOne()
+        {
+            var worker = new SingleThreadWorker(ThreadPriority.Normal);
+            try
+            {
+                int count = 0;
+                var started = new ManualResetEvent(false);
+                var callers = new[]
+                {
+                    new Thread(() => worker.Execute(() => { started.Set(); Thread.Sleep(200); count++; })),
+                    new Thread(() => worker.Execute(() => count++)),
+                    new Thread(() => worker.Execute(() => count++)),
+                };
+                callers[0].Start();
+                started.WaitOne();
+                callers[1].Start();
+                callers[2].Start();
+                foreach (Thread caller in callers)
+                {
+                    Assert.True(caller.Join(5000), "a caller waited forever");
+                }
+                Assert.Equal(3, count);
+            }
+            finally
+            {
+                worker.Dispose();
             }
         }
 

@@ -15,6 +15,7 @@ namespace ShaderCommonLibrary
         private AutoResetEvent _hasWork = new AutoResetEvent(false);
         private AutoResetEvent _hasResult = new AutoResetEvent(false);
         private object _locker = new object();
+        private object _callLocker = new object();
         private bool _disposed;
         private ThreadStart _method;
         private Exception _exception;
@@ -66,26 +67,30 @@ namespace ShaderCommonLibrary
                 throw new Exception("single worker method is null");
             }
 
-            lock (this._locker)
+            // Held for the whole call, so a second caller waits until the first has its result.
+            lock (this._callLocker)
             {
-                this._method = method;
-            }
+                lock (this._locker)
+                {
+                    this._method = method;
+                }
 
-            this._hasWork.Set();
+                this._hasWork.Set();
 
-            this._hasResult.WaitOne();
+                this._hasResult.WaitOne();
 
-            Exception exception;
-            lock (this._locker)
-            {
-                this._method = null;
-                exception = this._exception;
-                this._exception = null;
-            }
+                Exception exception;
+                lock (this._locker)
+                {
+                    this._method = null;
+                    exception = this._exception;
+                    this._exception = null;
+                }
 
-            if (exception != null)
-            {
-                throw exception;
+                if (exception != null)
+                {
+                    throw exception;
+                }
             }
         }
 
