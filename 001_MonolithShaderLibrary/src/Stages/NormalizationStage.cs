@@ -33,7 +33,7 @@ namespace MonolithShaderLibrary.Stages
         public override void Init()
         {
             base.Init();
-            if (_stdBuffer != null) { _stdBuffer.Disable(); }
+            if (_stdBuffer != null) { _stdBuffer.Dispose(); }
             // Slot 0 receives the total and slots 1 to N hold per-signal values, hence 1 +
             // signalCount.
             _stdBuffer = StorageBufferObject.CreateEmptyFloat(1 + _signalCount);

@@ -40,7 +40,7 @@ namespace MonolithShaderLibrary.Stages
         public override void Init()
         {
             base.Init();
-            if (_sumBuffer != null) { _sumBuffer.Disable(); }
+            if (_sumBuffer != null) { _sumBuffer.Dispose(); }
             // One float per sample index, shared across all signals.
             _sumBuffer = StorageBufferObject.CreateEmptyFloat(_signalLength);
 
