@@ -303,6 +303,7 @@ namespace MonolithShaderLibrary
                 if (_mapBuffer != null) _mapBuffer.Dispose();
                 if (_complexBuffer != null) _complexBuffer.Dispose();
                 if (_outputBuffer != null) _outputBuffer.Dispose();
+                _window.Dispose();
             });
             _worker.Dispose();
         }

@@ -18,6 +18,10 @@ namespace ShaderCommonLibrary
     {
         protected SingleThreadWorker _worker = new SingleThreadWorker(ThreadPriority.Normal);
         protected Stopwatch Watcher = new Stopwatch();
+        /// <summary>
+        /// Holds the worker's context; a handler disposes it on the worker when it is disposed.
+        /// </summary>
+        protected GameWindow _window;
 
         public Dictionary<string, long> TimeLog { get; } = new Dictionary<string, long>();
 
@@ -31,6 +35,7 @@ namespace ShaderCommonLibrary
                 var window = new GameWindow(640, 480, mode, "", GameWindowFlags.Default, DisplayDevice.Default, 3, 0, GraphicsContextFlags.Default);
                 window.Visible = false;
                 window.MakeCurrent();
+                this._window = window;
                 GraphicsContext.Assert();
             });
         }
