@@ -45,7 +45,16 @@ namespace ShaderCommonLibrary
 
             ComputeShaderProgram program = new ComputeShaderProgram();
             program.AttachShader(computeShader);
-            program.Link();
+            // A failed link leaves the program and its shader attached, so both are deleted here.
+            try
+            {
+                program.Link();
+            }
+            catch
+            {
+                program.Dispose();
+                throw;
+            }
 
             return program;
         }
