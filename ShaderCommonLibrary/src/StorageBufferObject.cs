@@ -40,7 +40,7 @@ namespace ShaderCommonLibrary
         {
             var ssbo = new StorageBufferObject(size);
             ssbo.Enable();
-            GL.BufferData(BufferTarget.ShaderStorageBuffer, (IntPtr) ssbo._size, data, usage);
+            GL.BufferData(BufferTarget.ShaderStorageBuffer, ssbo._size, data, usage);
             ssbo.Disable();
 
             return ssbo;
@@ -51,24 +51,24 @@ namespace ShaderCommonLibrary
         public static StorageBufferObject CreateEmptyFloat(int size)
         {
             // size is an element count; times 4 gives bytes, e.g. 1000 floats take 4000 bytes.
-            return CreateEmpty(size * 4, BufferUsageHint.DynamicCopy);
+            return CreateEmpty(size * sizeof(float), BufferUsageHint.DynamicCopy);
         }
 
         public static StorageBufferObject CreateEmptyFloatStatic(int size)
         {
-            return CreateEmpty(size * 4, BufferUsageHint.StaticDraw);
+            return CreateEmpty(size * sizeof(float), BufferUsageHint.StaticDraw);
         }
 
 
 
         public static StorageBufferObject CreateEmptyInt(int size)
         {
-            return CreateEmpty(size * 4, BufferUsageHint.DynamicCopy);
+            return CreateEmpty(size * sizeof(int), BufferUsageHint.DynamicCopy);
         }
 
         public static StorageBufferObject CreateEmptyIntStatic(int size)
         {
-            return CreateEmpty(size * 4, BufferUsageHint.StaticDraw);
+            return CreateEmpty(size * sizeof(int), BufferUsageHint.StaticDraw);
         }
 
         public void Dispose()
@@ -145,14 +145,14 @@ namespace ShaderCommonLibrary
 
         public float[] ReadFloats()
         {
-            return this.ReadFloats(0, this._size / 4);
+            return this.ReadFloats(0, this._size / sizeof(float));
         }
 
 
 
         public void ReadFloats(float[] data)
         {
-            this.ReadFloats(data, 0, this._size / 4);
+            this.ReadFloats(data, 0, this._size / sizeof(float));
         }
 
 
@@ -182,7 +182,7 @@ namespace ShaderCommonLibrary
             this.Enable();
             // The mapped range must lie within the buffer; if mapping fails the returned pointer
             // is null and the copy throws.
-            Marshal.Copy(GL.MapBufferRange(BufferTarget.ShaderStorageBuffer, (IntPtr) offset, (IntPtr) (size * sizeof(float)), BufferAccessMask.MapReadBit), data, 0, size);
+            Marshal.Copy(GL.MapBufferRange(BufferTarget.ShaderStorageBuffer, (IntPtr) offset, size * sizeof(float), BufferAccessMask.MapReadBit), data, 0, size);
             GL.UnmapBuffer(BufferTarget.ShaderStorageBuffer);
             this.Disable();
         }
@@ -191,7 +191,7 @@ namespace ShaderCommonLibrary
 
         public int[] ReadInts()
         {
-            return this.ReadInts(0, this._size / 4);
+            return this.ReadInts(0, this._size / sizeof(int));
         }
 
 
@@ -201,7 +201,7 @@ namespace ShaderCommonLibrary
             this.Enable();
             // Unlike the float version, nothing here caps size to the buffer, so the requested
             // range must fit.
-            var buf = GL.MapBufferRange(BufferTarget.ShaderStorageBuffer, (IntPtr) offset, (IntPtr) (size * sizeof(int)), BufferAccessMask.MapReadBit);
+            var buf = GL.MapBufferRange(BufferTarget.ShaderStorageBuffer, (IntPtr) offset, size * sizeof(int), BufferAccessMask.MapReadBit);
             var data = new int[size];
             Marshal.Copy(buf, data, 0, data.Length);
             GL.UnmapBuffer(BufferTarget.ShaderStorageBuffer);
