@@ -50,11 +50,11 @@ namespace ShaderCommonLibrary
         {
             GL.CompileShader(ID);
 
-            int isCompiledVS;
-            GL.GetShader(this.ID, ShaderParameter.CompileStatus, out isCompiledVS);
+            int isCompiled;
+            GL.GetShader(this.ID, ShaderParameter.CompileStatus, out isCompiled);
 
             // Zero means compilation failed; the caller reads the log and deletes the shader.
-            if (isCompiledVS == 0)
+            if (isCompiled == 0)
             {
                 return false;
             }
