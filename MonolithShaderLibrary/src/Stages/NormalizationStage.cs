@@ -84,8 +84,7 @@ namespace MonolithShaderLibrary.Stages
             _program2.Disable();
             _program3.Disable();
             // Reading back to the CPU stalls until the GPU work is done.
-            float[] dat = _stdBuffer.ReadFloats(0, 1);
-            stdSum = dat[0];
+            stdSum = _stdBuffer.ReadFloats(0, 1)[0];
         }
         public void Dispose()
         {

@@ -60,7 +60,6 @@ namespace MonolithShaderLibrary.Stages
             // 1D over sample indices. Each invocation covers one time sample across all signals.
             _program1 = ComputeShaderProgram.Create(src, _lengthPwg.Size, 1, 1);
 
-            src = "";
             // Plain assignment here, so only SIGNAL_LENGTH is defined for the second pass.
             src = string.Format("#define SIGNAL_LENGTH {0}\n", _signalLength);
             src += ShaderSource(assembly, "rejection_2.comp");
