@@ -197,7 +197,7 @@ namespace MonolithShaderLibrary
         }
 
         /// <summary>
-        /// Perfom calculation
+        /// Perform calculation
         /// </summary>
         public void Do()
         {
@@ -217,7 +217,7 @@ namespace MonolithShaderLibrary
             _isReconstructed = true;
         }
         /// <summary>
-        /// Perfom calculation and measure execution timw with Watcher
+        /// Perform calculation and measure execution time with Watcher
         /// </summary>
         public void Do_Time()
         {
